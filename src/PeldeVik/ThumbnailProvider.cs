@@ -47,7 +47,7 @@ namespace ThumbnailTest
 
                     MemoryStream mems = new MemoryStream(buffer);
 
-                    System.IO.StreamReader reader = new System.IO.StreamReader(mems);
+                    System.IO.StreamReader reader = new System.IO.StreamReader(mems, Encoding.GetEncoding(28591));
                     string text = reader.ReadToEnd();
                     string data = text.Substring(text.Length - 12, 12);
                     string hex = ConvertToHex(data);
@@ -167,6 +167,41 @@ namespace ThumbnailTest
     {
         void Initialize(ComIStream stream,
                         uint grfMode);
+    }
+
+    [ComVisible(true)]
+    [Guid("e357fccd-a995-4576-b01f-234630154e96")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IThumbnailProvider
+    {
+        void GetThumbnail(uint squareLength, out IntPtr hBitmap, out uint bitmapType);
+    }
+
+    [ComImport]
+    [Guid("0000000b-0000-0000-C000-000000000046")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IStorage
+    {
+        void CreateStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, uint grfMode, uint reserved1, uint reserved2, out ComIStream ppstm);
+        void OpenStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, IntPtr reserved1, uint grfMode, uint reserved2, out ComIStream ppstm);
+    }
+
+    [ComImport]
+    [Guid("0000000a-0000-0000-C000-000000000046")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface ILockBytes
+    {
+        void ReadAt(ulong ulOffset, IntPtr pv, uint cb, out uint pcbRead);
+        void WriteAt(ulong ulOffset, IntPtr pv, uint cb, out uint pcbWritten);
+    }
+
+    [Flags]
+    public enum STGM : uint
+    {
+        STGM_READ = 0x0,
+        STGM_SHARE_EXCLUSIVE = 0x10,
+        STGM_SHARE_DENY_WRITE = 0x20,
+        STGM_DIRECT_SWMR = 0x10000
     }
 
     public enum STGTY : int
