@@ -21,6 +21,7 @@ namespace PeldeVik.Tests
 
         [Theory]
         [InlineData("riff.ofm", 0xFF0000)]
+        [InlineData("design.ofm", 0x0000FF)]
         public void GivesTheEmbeddedImageAtTheAskedSize(string file, int rgb)
         {
             IntPtr hBitmap = Thumbnail(file, 48);
@@ -38,6 +39,7 @@ namespace PeldeVik.Tests
             Assert.Equal(IntPtr.Zero, Thumbnail(notOfm, 48));
             File.Delete(notOfm);
             Assert.Equal(IntPtr.Zero, Thumbnail("plain.ofm", 48));
+            Assert.Equal(IntPtr.Zero, Thumbnail("nodesign.ofm", 48));
         }
     }
 }
