@@ -1,4 +1,5 @@
 export LD_LIBRARY_PATH := $(CURDIR)/stubs:$(LD_LIBRARY_PATH)
+export MONO_REGISTRY_PATH := $(CURDIR)/tests/obj/registry
 
 test: stubs/libole32.so
 	dotnet test tests

@@ -1,6 +1,9 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Microsoft.Win32;
 using ThumbnailHost;
 using ThumbnailTest;
 using Xunit;
@@ -40,6 +43,22 @@ namespace PeldeVik.Tests
             File.Delete(notOfm);
             Assert.Equal(IntPtr.Zero, Thumbnail("plain.ofm", 48));
             Assert.Equal(IntPtr.Zero, Thumbnail("nodesign.ofm", 48));
+        }
+
+        [Fact]
+        public void RegistersAsTheThumbnailHandlerOfOfmFiles()
+        {
+            const string key = @".ofm\ShellEx\{e357fccd-a995-4576-b01f-234630154e96}";
+            CallAsRegasm(typeof(ComRegisterFunctionAttribute));
+            Assert.Equal("{F039D92E-5EC1-4015-8CA6-CD6F938E2F92}", Registry.ClassesRoot.OpenSubKey(key).GetValue(null));
+            CallAsRegasm(typeof(ComUnregisterFunctionAttribute));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(key));
+        }
+
+        private static void CallAsRegasm(Type attribute)
+        {
+            Type type = typeof(ThumbnailProvider);
+            type.GetMethods().Single(m => m.IsDefined(attribute, false)).Invoke(null, new object[] { type });
         }
     }
 }

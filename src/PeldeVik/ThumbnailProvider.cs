@@ -131,6 +131,23 @@ namespace ThumbnailTest
         }
         #endregion
 
+        [ComRegisterFunction]
+        public static void Register(Type t)
+        {
+            using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(ThumbnailHandlerKey))
+            {
+                key.SetValue(null, t.GUID.ToString("B").ToUpper());
+            }
+        }
+
+        [ComUnregisterFunction]
+        public static void Unregister(Type t)
+        {
+            Registry.ClassesRoot.DeleteSubKeyTree(ThumbnailHandlerKey, false);
+        }
+
+        const string ThumbnailHandlerKey = @".ofm\ShellEx\{e357fccd-a995-4576-b01f-234630154e96}";
+
         #region IInitializeWithStream Members
         public void Initialize(ComIStream stream, uint grfMode)
         {
