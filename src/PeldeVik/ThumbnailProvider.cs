@@ -218,7 +218,7 @@ namespace ThumbnailTest
         STGM_READ = 0x0,
         STGM_SHARE_EXCLUSIVE = 0x10,
         STGM_SHARE_DENY_WRITE = 0x20,
-        STGM_DIRECT_SWMR = 0x10000
+        STGM_TRANSACTED = 0x10000
     }
 
     public enum STGTY : int
