@@ -50,6 +50,16 @@ namespace ThumbnailHost
 
     public static class Program
     {
+        public static IntPtr Thumbnail(string path, uint size)
+        {
+            ThumbnailProvider provider = new ThumbnailProvider();
+            provider.Initialize(new FileIStream(path), 0);
+            IntPtr hBitmap;
+            uint bitmapType;
+            provider.GetThumbnail(size, out hBitmap, out bitmapType);
+            return hBitmap;
+        }
+
         public static int Main(string[] args)
         {
             if (args.Length != 3)
@@ -57,11 +67,7 @@ namespace ThumbnailHost
                 Console.Error.WriteLine("usage: ThumbnailHost <file> <size> <out.png>");
                 return 2;
             }
-            ThumbnailProvider provider = new ThumbnailProvider();
-            provider.Initialize(new FileIStream(args[0]), 0);
-            IntPtr hBitmap;
-            uint bitmapType;
-            provider.GetThumbnail(uint.Parse(args[1]), out hBitmap, out bitmapType);
+            IntPtr hBitmap = Thumbnail(args[0], uint.Parse(args[1]));
             if (hBitmap == IntPtr.Zero)
             {
                 Console.Error.WriteLine("no thumbnail for " + args[0]);
