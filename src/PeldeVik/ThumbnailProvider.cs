@@ -26,7 +26,7 @@ namespace ThumbnailTest
         static extern int StgOpenStorage([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, IStorage pstgPriority, STGM grfMode, IntPtr snbExclude, uint reserved, out IStorage ppstgOpen);
 
         [DllImport("ole32.dll", ExactSpelling = true)]
-        static extern int StgOpenStorageOnILockBytes(ILockBytes plkbyt, IStorage pStgPriority, uint grfMode, IntPtr snbEnclude, uint reserved, out IStorage ppstgOpen);
+        static extern int StgOpenStorageOnILockBytes(ILockBytes plkbyt, IStorage pStgPriority, STGM grfMode, IntPtr snbExclude, uint reserved, out IStorage ppstgOpen);
 
         [DllImport("ole32.dll", ExactSpelling = true)]
         public static extern int CreateILockBytesOnHGlobal(IntPtr hGlobal, [MarshalAs(UnmanagedType.Bool)] bool fDeleteOnRelease, out ILockBytes ppLkbyt);
@@ -86,12 +86,11 @@ namespace ThumbnailTest
                         Marshal.Copy(buffer, 0, hGlobal, buffer.Length);
                         pLocks.WriteAt(0, hGlobal, (uint)buffer.Length, out written);
                         Marshal.FreeHGlobal(hGlobal);
-                        StgOpenStorageOnILockBytes(pLocks, null, 0x10020, IntPtr.Zero, 0, out pStorage);
+                        StgOpenStorageOnILockBytes(pLocks, null, STGM.STGM_TRANSACTED | STGM.STGM_SHARE_DENY_WRITE, IntPtr.Zero, 0, out pStorage);
                         if (pStorage != null)
                         {
                             ComIStream streamDesignInfo = null;
-                            pStorage.OpenStream("Design Icon", IntPtr.Zero, 0x10 | 0x0
-                                , 0, out streamDesignInfo);
+                            pStorage.OpenStream("Design Icon", IntPtr.Zero, STGM.STGM_SHARE_EXCLUSIVE | STGM.STGM_READ, 0, out streamDesignInfo);
                             if (streamDesignInfo != null)
                             {
                                 System.Runtime.InteropServices.ComTypes.STATSTG iconStreamStats;
@@ -153,7 +152,7 @@ namespace ThumbnailTest
         {
             this.stream = stream;
             System.Runtime.InteropServices.ComTypes.STATSTG stg;
-            this.stream.Stat(out stg, 0);
+            this.stream.Stat(out stg, (int)STATFLAG.STATFLAG_DEFAULT);
 
             m_filename = stg.pwcsName;
         }
@@ -200,7 +199,7 @@ namespace ThumbnailTest
     public interface IStorage
     {
         void CreateStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, uint grfMode, uint reserved1, uint reserved2, out ComIStream ppstm);
-        void OpenStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, IntPtr reserved1, uint grfMode, uint reserved2, out ComIStream ppstm);
+        void OpenStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, IntPtr reserved1, STGM grfMode, uint reserved2, out ComIStream ppstm);
     }
 
     [ComImport]
