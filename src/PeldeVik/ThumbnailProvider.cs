@@ -49,10 +49,6 @@ namespace ThumbnailTest
 
                     System.IO.StreamReader reader = new System.IO.StreamReader(mems, Encoding.GetEncoding(28591));
                     string text = reader.ReadToEnd();
-                    string data = text.Substring(text.Length - 12, 12);
-                    string hex = ConvertToHex(data);
-
-                    int length = buffer.Length;
 
                     if (text.StartsWith("RIFF"))
                     {
@@ -78,7 +74,7 @@ namespace ThumbnailTest
                     }
                     else
                     {
-                        ILockBytes pLocks = null; ;
+                        ILockBytes pLocks = null;
                         IStorage pStorage = null;
                         uint written = 0;
                         CreateILockBytesOnHGlobal(IntPtr.Zero, true, out pLocks);
@@ -97,7 +93,7 @@ namespace ThumbnailTest
                                 streamDesignInfo.Stat(out iconStreamStats, (int)STATFLAG.STATFLAG_NONAME);
                                 byte[] binaryPayload = new byte[iconStreamStats.cbSize - 4]; // first 4 bytes are streamsize
                                 streamDesignInfo.Seek(4, 0, IntPtr.Zero);
-                                streamDesignInfo.Read(binaryPayload, (int)binaryPayload.Length, IntPtr.Zero);
+                                streamDesignInfo.Read(binaryPayload, binaryPayload.Length, IntPtr.Zero);
 
 
                                 Stream readStream = new MemoryStream(binaryPayload);
@@ -123,8 +119,7 @@ namespace ThumbnailTest
             string hex = "";
             foreach (char c in asciiString)
             {
-                int tmp = c;
-                hex += String.Format("{0:x2}", (uint)System.Convert.ToUInt32(tmp.ToString()));
+                hex += String.Format("{0:x2}", (uint)c);
             }
             return hex;
         }
