@@ -55,8 +55,8 @@ namespace ThumbnailTest
                         int nIndex = text.IndexOf("thmb");
                         string hex_size = ConvertToHex(text.Substring(nIndex + 4, 4));
 
-                        int iz = int.Parse(hex_size, System.Globalization.NumberStyles.HexNumber);
-                        int nThumbSize = (int)((iz << 24) & 0xFF000000) | (iz << 8) & 0x00FF0000 | (iz >> 8) & 0x0000FF00 | (iz >> 24) & 0x000000FF;
+                        int bigEndianSize = int.Parse(hex_size, System.Globalization.NumberStyles.HexNumber);
+                        int nThumbSize = (int)((bigEndianSize << 24) & 0xFF000000) | (bigEndianSize << 8) & 0x00FF0000 | (bigEndianSize >> 8) & 0x0000FF00 | (bigEndianSize >> 24) & 0x000000FF;
 
                         byte[] arr = new byte[nThumbSize];
 
