@@ -193,7 +193,7 @@ namespace ThumbnailTest
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IStorage
     {
-        void CreateStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, uint grfMode, uint reserved1, uint reserved2, out ComIStream ppstm);
+        void CreateStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, STGM grfMode, uint reserved1, uint reserved2, out ComIStream ppstm);
         void OpenStream([MarshalAs(UnmanagedType.LPWStr)] string pwcsName, IntPtr reserved1, STGM grfMode, uint reserved2, out ComIStream ppstm);
     }
 
